@@ -300,7 +300,7 @@ namespace PointTools
             } // закончился поиск по оси Х стартовйо точки полилинии
             else // эта точка за пределами списка на обработку
             {
-                if (x < PointList[0].Point3d.X) km = 0; else km = PointList.Count - 1;
+                if (x <= PointList[0].Point3d.X) km = 0; else km = PointList.Count - 1;
             }
             return km;
         }
