@@ -116,6 +116,7 @@ namespace Autodesk.AutoCAD
             var polyline = new Polyline();
             foreach (double[] c in vertices.Select(ParseNumbers))
                 polyline.AddVertexAt(polyline.Vertices.Count, new Point2d(c[0], c[1]));
+            if (polyline.Vertices.Count < 2) throw new FormatException("a polyline needs two vertices or more");
             return polyline;
         }
 
