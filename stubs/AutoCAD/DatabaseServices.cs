@@ -125,6 +125,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; }
         public TransactionManager TransactionManager => new TransactionManager(this);
         public ObjectContextManager ObjectContextManager { get; } = new ObjectContextManager();
+        internal BlockTableRecord CurrentSpace => (BlockTableRecord)CurrentSpaceId.GetObject(OpenMode.ForWrite);
 
         // An object that joins the drawing gets the next handle.
         internal T Add<T>(T obj) where T : DBObject

@@ -105,8 +105,7 @@ namespace Autodesk.AutoCAD.EditorInput
             if (line == null || line.Trim() == "^C") return new PromptSelectionResult(PromptStatus.Cancel, null);
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             bool all = words.Length == 1 && words[0].Equals("ALL", StringComparison.OrdinalIgnoreCase);
-            var space = (BlockTableRecord)database.CurrentSpaceId.GetObject(OpenMode.ForRead);
-            ObjectId[] ids = space.Cast<ObjectId>()
+            ObjectId[] ids = database.CurrentSpace.Cast<ObjectId>()
                 .Where(id => (all || words.Contains(id.ToString(), StringComparer.OrdinalIgnoreCase))
                     && filter.Allows((Entity)id.GetObject(OpenMode.ForRead)))
                 .ToArray();

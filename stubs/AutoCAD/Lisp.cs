@@ -74,8 +74,7 @@ namespace Autodesk.AutoCAD
                     document.Editor.WriteMessage(Print(shown));
                     return shown;
                 case "ENTLAST":
-                    var space = (BlockTableRecord)document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
-                    return space.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).LastOrDefault();
+                    return document.Database.CurrentSpace.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).LastOrDefault();
             }
             if (!Functions.TryGetValue(name, out var function)) throw new ArgumentException("no function definition: " + name);
             var buffer = new ResultBuffer();
@@ -89,10 +88,11 @@ namespace Autodesk.AutoCAD
             var list = value as List<object>;
             if (value is double number) buffer.Add(new TypedValue(5004, number));
             else if (value is DBObject entity) buffer.Add(new TypedValue(5006, entity));
-            else if (list != null && list.Count == 3 && list.All(i => i is double))
-                buffer.Add(new TypedValue(5009, new Point3d((double)list[0], (double)list[1], (double)list[2])));
-            else if (list != null && list.Count == 2 && list.All(i => i is double))
-                buffer.Add(new TypedValue(5002, new Point2d((double)list[0], (double)list[1])));
+            else if (list != null && (list.Count == 2 || list.Count == 3) && list.All(i => i is double))
+            {
+                double[] c = list.Cast<double>().ToArray();
+                buffer.Add(c.Length == 3 ? new TypedValue(5009, new Point3d(c[0], c[1], c[2])) : new TypedValue(5002, new Point2d(c[0], c[1])));
+            }
             else if (list != null)
             {
                 buffer.Add(new TypedValue(5016, null));

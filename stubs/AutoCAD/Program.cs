@@ -65,8 +65,8 @@ namespace Autodesk.AutoCAD
             }
             string name = words[0].ToUpperInvariant();
             if (name == "NETLOAD") NetLoad(line.Substring(name.Length).Trim().Trim('"'));
-            else if (name == "POINT") CurrentSpace().AppendEntity(new DBPoint(ParsePoint(words[1])));
-            else if (name == "PLINE") CurrentSpace().AppendEntity(NewPolyline(words.Skip(1)));
+            else if (name == "POINT") doc.Database.CurrentSpace.AppendEntity(new DBPoint(ParsePoint(words[1])));
+            else if (name == "PLINE") doc.Database.CurrentSpace.AppendEntity(NewPolyline(words.Skip(1)));
             else if (name == "BLOCK") DefineBlock(words[1], words.Skip(2));
             else if (name == "LIST") List();
             else if (commands.TryGetValue(name, out Action command)) command();
@@ -93,11 +93,6 @@ namespace Autodesk.AutoCAD
                 var function = method.GetCustomAttribute<LispFunctionAttribute>();
                 if (function != null) lisp.Functions[function.GlobalName] = args => (ResultBuffer)method.Invoke(Target(), new object[] { args });
             }
-        }
-
-        BlockTableRecord CurrentSpace()
-        {
-            return (BlockTableRecord)doc.Database.CurrentSpaceId.GetObject(OpenMode.ForWrite);
         }
 
         static double[] ParseNumbers(string text)
@@ -129,7 +124,7 @@ namespace Autodesk.AutoCAD
 
         void List()
         {
-            foreach (ObjectId id in CurrentSpace())
+            foreach (ObjectId id in doc.Database.CurrentSpace)
             {
                 var entity = (Entity)id.GetObject(OpenMode.ForRead);
                 string selected = doc.Editor.ImpliedSelection.Contains(id) ? " (selected)" : "";
