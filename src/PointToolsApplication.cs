@@ -79,6 +79,7 @@ namespace PointTools
             opt.AllowNone = false;           //запрещаем ввод по умолчанию (Enter)
             opt.AllowZero = false;           //запрещаем ввод нуля
             PromptDoubleResult res = ed.GetDouble(opt); //запрашиваем число
+            if (res.Status != PromptStatus.OK) return; //если нажал Escape
             double error = res.Value; //расстояние захвата
 
             DateTime start_time = DateTime.Now;
@@ -107,8 +108,8 @@ namespace PointTools
                 {   // получаем полилинию
                     Polyline polyine_0 = tr1.GetObject(id, OpenMode.ForRead) as Polyline;
                     //границы поиска по X
-                    int point_start_index = my_sub(polyine_0.Bounds.Value.MinPoint.X); 
-                    int point_index_stop = my_sub(polyine_0.Bounds.Value.MaxPoint.X);
+                    int point_start_index = my_sub(polyine_0.Bounds.Value.MinPoint.X - error); 
+                    int point_index_stop = my_sub(polyine_0.Bounds.Value.MaxPoint.X + error);
 
                     // Both bounds are inclusive, so a polyline whose extent maps to a single index
                     // still tests that one point.
@@ -157,6 +158,7 @@ namespace PointTools
             opt.AllowNone = false;           //запрещаем ввод по умолчанию (Enter)
             opt.AllowZero = false;           //запрещаем ввод нуля
             PromptDoubleResult res = ed.GetDouble(opt); //запрашиваем число
+            if (res.Status != PromptStatus.OK) return; //если нажал Escape
             double error = res.Value; //расстояние для упрощения
 
             DateTime start_time = DateTime.Now;
@@ -518,9 +520,8 @@ namespace PointTools
                     //определяем Annotative !!!
                     ObjectContextManager ocm = db.ObjectContextManager; // весь контекст документа
                     ObjectContextCollection occ = ocm.GetContextCollection("ACDB_ANNOTATIONSCALES"); // колекция масштабов
-                    // A reference to a block that is not annotative is given the current
-                    // annotation scale.
-                    if (btr.Annotative == AnnotativeStates.False) // если блок НЕ аннотативный
+                    // A reference to an annotative block is given the current annotation scale.
+                    if (btr.Annotative == AnnotativeStates.True) // если блок аннотативный
                         Autodesk.AutoCAD.Internal.ObjectContexts.AddContext(br, occ.CurrentContext); // привязываем масштаба к данному блоку
 
                     br.SetDatabaseDefaults();  //устанавливаем значения по умолчанию
@@ -547,7 +548,7 @@ namespace PointTools
                             tr1.AddNewlyCreatedDBObject(attRef, true);
 
                             // АТРИБУТЫ - ТОЖЕ АННОТАТИВНЫЕ ОБЪЕКТЫ !!! УСТАНОВИТЬ МАСШТАБИРОВАНИЕ
-                            if (btr.Annotative == AnnotativeStates.False) // если блок НЕ аннотативный
+                            if (btr.Annotative == AnnotativeStates.True) // если блок аннотативный
                                 Autodesk.AutoCAD.Internal.ObjectContexts.AddContext(attRef, occ.CurrentContext); // привязываем масштаба к данному блоку
                         }
                     } // создание атрибутов
@@ -848,18 +849,22 @@ namespace PointTools
         {
             //в list передаются два n-вершинника
             TypedValue[] vals = args.AsArray();
-            // Expects two polyline values and returns their two lengths.
-            Polyline polylineA = (Polyline)vals[0].Value;
-            Polyline polylineB = (Polyline)vals[1].Value;
+            // Expects two polyline entity names, which arrive as ObjectIds, and returns their two lengths.
+            Database db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                Polyline polylineA = (Polyline)tr.GetObject((ObjectId)vals[0].Value, OpenMode.ForRead);
+                Polyline polylineB = (Polyline)tr.GetObject((ObjectId)vals[1].Value, OpenMode.ForRead);
 
-            ResultBuffer result = new ResultBuffer();
-            result.Add(new TypedValue(5016, null));
-            result.Add(new TypedValue(5004, polylineA.Length));
-            result.Add(new TypedValue(5004, polylineB.Length));
+                ResultBuffer result = new ResultBuffer();
+                result.Add(new TypedValue(5016, null));
+                result.Add(new TypedValue(5004, polylineA.Length));
+                result.Add(new TypedValue(5004, polylineB.Length));
 
-            result.Add(new TypedValue(5017, null));
+                result.Add(new TypedValue(5017, null));
 
-            return result;
+                return result;
+            }
         }
     }
 

@@ -82,12 +82,12 @@ namespace Autodesk.AutoCAD
             return FromBuffer(function(buffer));
         }
 
-        // An argument goes into the buffer as AutoCAD puts it there; an entity's Value is the entity itself.
+        // An argument goes into the buffer as AutoCAD puts it there; an entity name's Value is its ObjectId.
         static void Add(ResultBuffer buffer, object value)
         {
             var list = value as List<object>;
             if (value is double number) buffer.Add(new TypedValue(5004, number));
-            else if (value is DBObject entity) buffer.Add(new TypedValue(5006, entity));
+            else if (value is DBObject entity) buffer.Add(new TypedValue(5006, entity.ObjectId));
             else if (list != null && (list.Count == 2 || list.Count == 3) && list.All(i => i is double))
             {
                 double[] c = list.Cast<double>().ToArray();

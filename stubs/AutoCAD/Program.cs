@@ -119,7 +119,8 @@ namespace Autodesk.AutoCAD
         {
             var blocks = (BlockTable)doc.Database.BlockTableId.GetObject(OpenMode.ForWrite);
             var block = (BlockTableRecord)blocks.Add(new BlockTableRecord { Name = name }).GetObject(OpenMode.ForWrite);
-            foreach (string tag in tags) block.AppendEntity(new AttributeDefinition { Tag = tag, TextString = "" });
+            if (tags.FirstOrDefault() == "ANNOTATIVE") block.Annotative = AnnotativeStates.True;
+            foreach (string tag in tags.SkipWhile(t => t == "ANNOTATIVE")) block.AppendEntity(new AttributeDefinition { Tag = tag, TextString = "" });
         }
 
         void List()

@@ -31,10 +31,11 @@ namespace PointTools.Tests
         [Fact]
         public void SelectPointsFromPlinesSelectsThePointsWithinTheDistance()
         {
-            string output = Run("POINT 0,0\nPOINT 5,0.1\nPOINT 10,0\nPOINT 5,2\nPLINE 0,0 10,0\n"
+            string output = Run("POINT 0,0\nPOINT 5,0.1\nPOINT 10,0\nPOINT 5,2\nPOINT -0.3,0\nPLINE 0,0 10,0\n"
                 + "net_select_points_from_plines\nALL\nALL\n0.5\nLIST\n");
-            Assert.Contains("Найдено 3 точек", output);
-            Assert.Contains("3 POINT 0,0,0 (selected)\n4 POINT 5,0.1,0 (selected)\n5 POINT 10,0,0 (selected)\n6 POINT 5,2,0\n", output);
+            Assert.Contains("Найдено 4 точек", output);
+            Assert.Contains("3 POINT 0,0,0 (selected)\n4 POINT 5,0.1,0 (selected)\n5 POINT 10,0,0 (selected)\n6 POINT 5,2,0\n"
+                + "7 POINT -0.3,0,0 (selected)\n", output);
         }
 
         [Fact]
@@ -71,9 +72,10 @@ namespace PointTools.Tests
         }
 
         [Fact]
-        public void Test01InsertsThePicketWithItsElevationAndScale()
+        public void Test01InsertsThePicketWithItsElevationAndTheScaleOfAnAnnotativeBlock()
         {
-            Assert.Contains("INSERT gp_picket 0,0,0 OTMETKA=321654 1:1\n", Run("BLOCK gp_picket OTMETKA\ntest01\nLIST\n"));
+            Assert.Contains("INSERT gp_picket 0,0,0 OTMETKA=321654 1:1\n", Run("BLOCK gp_picket ANNOTATIVE OTMETKA\ntest01\nLIST\n"));
+            Assert.Contains("INSERT gp_picket 0,0,0 OTMETKA=321654\n", Run("BLOCK gp_picket OTMETKA\ntest01\nLIST\n"));
         }
 
         [Theory]
@@ -92,8 +94,10 @@ namespace PointTools.Tests
         public void CommandsStopOrAskAgainOnBadInput()
         {
             string points = "POINT 0,0\nPOINT 0.3,0\nPOINT 5,0\n";
-            string cancelled = Run(points + "net_points_simpl_min_dist\n^C\nnet_select_points_from_plines\nALL\n^C\nLIST\n");
-            Assert.Contains("LIST\n3 POINT 0,0,0\n4 POINT 0.3,0,0\n5 POINT 5,0,0\nCommand:", cancelled);
+            string cancelled = Run(points + "net_points_simpl_min_dist\n^C\nnet_select_points_from_plines\nALL\n^C\n"
+                + "net_points_simpl_min_dist\nALL\n^C\nPLINE 0,0 5,0\nnet_select_points_from_plines\nALL\nALL\n^C\nLIST\n");
+            Assert.Contains("LIST\n3 POINT 0,0,0\n4 POINT 0.3,0,0\n5 POINT 5,0,0\n6 LWPOLYLINE", cancelled);
+            Assert.DoesNotContain("Найдено", cancelled);
 
             string refused = Run(points + "net_points_simpl_min_dist\nALL\n0\n-1\n1\n");
             Assert.Contains("Value must be nonzero.", refused);
