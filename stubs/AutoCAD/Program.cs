@@ -119,8 +119,9 @@ namespace Autodesk.AutoCAD
         {
             var blocks = (BlockTable)doc.Database.BlockTableId.GetObject(OpenMode.ForWrite);
             var block = (BlockTableRecord)blocks.Add(new BlockTableRecord { Name = name }).GetObject(OpenMode.ForWrite);
-            if (tags.FirstOrDefault() == "ANNOTATIVE") block.Annotative = AnnotativeStates.True;
-            foreach (string tag in tags.SkipWhile(t => t == "ANNOTATIVE")) block.AppendEntity(new AttributeDefinition { Tag = tag, TextString = "" });
+            bool annotative = tags.FirstOrDefault() == "ANNOTATIVE";
+            if (annotative) block.Annotative = AnnotativeStates.True;
+            foreach (string tag in tags.Skip(annotative ? 1 : 0)) block.AppendEntity(new AttributeDefinition { Tag = tag, TextString = "" });
         }
 
         void List()
