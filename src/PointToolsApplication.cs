@@ -106,19 +106,19 @@ namespace PointTools
                 //перебираем выбранные полилинии
                 foreach (ObjectId id in ss1.GetObjectIds()) //перебираем id объектов из выбора
                 {   // получаем полилинию
-                    Polyline polyine_0 = tr1.GetObject(id, OpenMode.ForRead) as Polyline;
+                    Polyline polyline = tr1.GetObject(id, OpenMode.ForRead) as Polyline;
                     //границы поиска по X
-                    int point_start_index = my_sub(polyine_0.Bounds.Value.MinPoint.X - error); 
-                    int point_index_stop = my_sub(polyine_0.Bounds.Value.MaxPoint.X + error);
+                    int point_start_index = my_sub(polyline.Bounds.Value.MinPoint.X - error); 
+                    int point_index_stop = my_sub(polyline.Bounds.Value.MaxPoint.X + error);
 
                     // Both bounds are inclusive, so a polyline whose extent maps to a single index
                     // still tests that one point.
                     for (int i = point_start_index; i <= point_index_stop; i++)
                     {
-                        Point3d poin_iterat = PointList[i].Point3d;
-                        Point3d p_it = new Point3d(poin_iterat.X, poin_iterat.Y, 0); //точка для поиска, без Z координаты
+                        Point3d point_i = PointList[i].Point3d;
+                        Point3d p_it = new Point3d(point_i.X, point_i.Y, 0); //точка для поиска, без Z координаты
                         //точка на полилинии с учетом Z координаты
-                        Point3d pt = polyine_0.GetClosestPointTo(p_it, false);
+                        Point3d pt = polyline.GetClosestPointTo(p_it, false);
                         // точка на полилинии без учета Z координаты
                         Point3d pt_nz = new Point3d(pt.X, pt.Y, 0); //точка для поиска, без Z координаты
                         double current_length = p_it.DistanceTo(pt_nz); //длина между точками без учета Z координаты
@@ -191,9 +191,9 @@ namespace PointTools
                     // search_min_dist needs the list still sorted by X; removing the first element
                     // keeps that order.
                     int Nmin = search_min_dist(list_point, Pt_search_group); //энка ближайшей точки 
-                    double current_distation = dist(Pt_search_group, list_point[Nmin]); //записываем расстояние между точками
+                    double current_distance = dist(Pt_search_group, list_point[Nmin]); //записываем расстояние между точками
 
-                    if (current_distation > error)
+                    if (current_distance > error)
                     {
                         list_point_simpl.Add(Pt_search_group); //текущая точка добавляем в итоговый список
                     }
