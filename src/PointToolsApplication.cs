@@ -43,7 +43,7 @@ namespace PointTools
             {
                 Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor; //редактор
                 // The filter matches on the DXF entity type name, such as POINT or LWPOLYLINE.
-                TypedValue[] tvs = new TypedValue[1] { new TypedValue((int)(DxfCode.Start), type) }; //фильтр по типу объекта
+                TypedValue[] tvs = new TypedValue[1] { new TypedValue((int)DxfCode.Start, type) }; //фильтр по типу объекта
                 SelectionFilter selFilter = new SelectionFilter(tvs); //создаем фильтр
                 PromptSelectionOptions options1 = new PromptSelectionOptions(); //создаем опции для выбора
                 options1.MessageForAdding = msg; //сообщение пользователю
@@ -272,15 +272,15 @@ namespace PointTools
                     // With an even span the two probes are the middle pair; with an odd span
                     // Truncate drops the half. Example: index1 = 0, index2 = 4 gives a span of 5,
                     // so ip = 2 and jp = 3.
-                    if (((double)(index2 - index1 + 1) % 2) == 0)
+                    if ((index2 - index1 + 1) % 2 == 0)
                     {
-                        ip = (int)((double)index1 + (Convert.ToDouble(index2 - index1 + 1) / 2d - 1));
-                        jp = (int)(index1 + Convert.ToDouble(index2 - index1 + 1) / 2d);
+                        ip = (int)(index1 + ((index2 - index1 + 1) / 2d - 1));
+                        jp = (int)(index1 + (index2 - index1 + 1) / 2d);
                     }
                     else
                     {
-                        ip = (int)((double)index1 + Truncate(Convert.ToDouble(index2 - index1 + 1) / 2d));
-                        jp = (int)((double)index1 + Truncate(1 + Convert.ToDouble(index2 - index1 + 1) / 2d));
+                        ip = (int)(index1 + Truncate((index2 - index1 + 1) / 2d));
+                        jp = (int)(index1 + Truncate(1 + (index2 - index1 + 1) / 2d));
                     }
                     //настраиваем точку start
                     if (x >= PointList[ip].Point3d.X && x <= PointList[jp].Point3d.X)
@@ -348,7 +348,7 @@ namespace PointTools
             {// начинаем поиск, если есть отклонения
                 while ((index2 - index1) > 1)
                 {
-                    if ((1d + (index2 - index1)) % 2 == 0)
+                    if ((1 + (index2 - index1)) % 2 == 0)
                     {
                         ip = index1 + ((1 + (index2 - index1)) / 2 - 1);
                         jp = index1 + (1 + (index2 - index1)) / 2;
