@@ -49,8 +49,6 @@ namespace PointTools
                 options1.MessageForAdding = msg; //сообщение пользователю
                 PromptSelectionResult result = ed.GetSelection(options1, selFilter); //запрашиваем выбор объектов
 
-                ss = result.Value;  // выбранные объекты
-
                 if (result.Status == PromptStatus.OK) //если пользваотель нажал ОК
                 {
                     ss = result.Value;  // выбранные объекты
@@ -174,7 +172,7 @@ namespace PointTools
                     // DBPoint objects in the current space, so the originals' handles and
                     // properties other than position are not carried over.
                     DBPoint point = tr.GetObject(id, OpenMode.ForWrite) as DBPoint;
-                    Point3d pt = new Point3d(point.Position.X, point.Position.Y, point.Position.Z);
+                    Point3d pt = point.Position;
                     point.Erase();
                     list_point.Add(pt); // в список точки для обработки
                 }
@@ -202,17 +200,13 @@ namespace PointTools
                 list_point_simpl.Add(list_point[0]); //последняя точка из блока
                 list_point.Remove(list_point[0]); //убираем точку из списка "список остаток", теперь он должен быть пустым
                 //
-                Database database = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+                foreach (Point3d p in list_point_simpl)
                 {
-                   
-                    foreach (Point3d p in list_point_simpl)
-                    {
-                        DBPoint pt_current = new DBPoint(p);
+                    DBPoint pt_current = new DBPoint(p);
 
-                        BlockTableRecord cs = tr.GetObject(database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
-                        cs.AppendEntity(pt_current);
-                        tr.AddNewlyCreatedDBObject(pt_current, true);
-                    }
+                    BlockTableRecord cs = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
+                    cs.AppendEntity(pt_current);
+                    tr.AddNewlyCreatedDBObject(pt_current, true);
                 }
 
                 ed.WriteMessage("\nБыло точек: " + points_before.ToString() + ", осталось: " + list_point_simpl.Count.ToString() + " , затрачено времени: " + (DateTime.Now - start_time).TotalSeconds.ToString() + " секунд");
@@ -245,9 +239,7 @@ namespace PointTools
         /// </summary>
         static public double Truncate(double var) //имитация функции fix
         {
-            int var2;
-            var2 = (int)(var);
-            return Convert.ToDouble(var2);
+            return (int)var;
         }
 
         /// <summary>
@@ -702,8 +694,7 @@ namespace PointTools
                     var X = Intersection_2d(A, B, C, D);
                     if (X != null)
                     {
-                        Point2d Xp = (Point2d)X;
-                        pc.Add(Xp);
+                        pc.Add((Point2d)X);
                     }
                 }
             }//end for
@@ -841,7 +832,7 @@ namespace PointTools
             if (!equal(get_dist(A, O) + get_dist(B, O), dab, 0.000001)) return null;
             if (!equal(get_dist(C, O) + get_dist(D, O), dbl, 0.000001)) return null;
 
-            return new Point2d(xo, yo);
+            return O;
         }
 
         [LispFunction("net_inters_objects")]
