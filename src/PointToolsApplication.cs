@@ -250,7 +250,7 @@ namespace PointTools
         {
             int index1 = 0;
             // index2 starts at Count, one past the last element, so a bracket can reach
-            // PointList[Count]; the strict range test above keeps x below the last X.
+            // PointList[Count]; the strict range test that follows keeps x under the last X.
             int index2 = PointList.Count;
             int ip = 0; int jp = 0, ind_end, km = 0;
 
