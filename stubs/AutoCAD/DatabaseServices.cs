@@ -49,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<ObjectContext> Contexts = new List<ObjectContext>();
 
         public ObjectId ObjectId => new ObjectId(this);
-        public bool IsErased { get; private set; }
+        internal bool IsErased { get; private set; }
         public void Erase() { IsErased = true; }
     }
 
@@ -83,13 +83,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal readonly List<Point2d> Vertices = new List<Point2d>();
 
-        public double Elevation { get; set; }
         public void AddVertexAt(int index, Point2d point) { Vertices.Insert(index, point); }
         public double Length => Vertices.Zip(Vertices.Skip(1), (a, b) => a.GetDistanceTo(b)).Sum();
 
         public Extents3d? Bounds => Vertices.Count == 0 ? (Extents3d?)null : new Extents3d(
-            new Point3d(Vertices.Min(v => v.X), Vertices.Min(v => v.Y), Elevation),
-            new Point3d(Vertices.Max(v => v.X), Vertices.Max(v => v.Y), Elevation));
+            new Point3d(Vertices.Min(v => v.X), Vertices.Min(v => v.Y), 0),
+            new Point3d(Vertices.Max(v => v.X), Vertices.Max(v => v.Y), 0));
 
         public Point3d GetClosestPointTo(Point3d point, bool extend)
         {
@@ -99,7 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Point2d c = Closest(a, b, p);
                 if (c.GetDistanceTo(p) < best.GetDistanceTo(p)) best = c;
             }
-            return new Point3d(best.X, best.Y, Elevation);
+            return new Point3d(best.X, best.Y, 0);
         }
 
         static Point2d Closest(Point2d a, Point2d b, Point2d p)
